@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Lays the stand-ins named in the README where the program looks for what they stand in for:
+# the app stand-in as each app's executable under ~/.local/share (ChatGPT's as a Store package,
+# registered in Mono's file registry). Takes the build's output folder.
+set -e
+out=${1:?usage: lay.sh <build output folder>}
+data=${XDG_DATA_HOME:-$HOME/.local/share}
+# The program lists the settings folder, which a new home may not have yet.
+mkdir -p "${XDG_CONFIG_HOME:-$HOME/.config}"
+lay() { mkdir -p "$(dirname "$2")"; cp "$out/stubs/$1" "$2.new"; mv -f "$2.new" "$2"; }
+lay app "$data/AnthropicClaude/claude.exe"
+lay app "$data/Programs/antigravity/Antigravity.exe"
+lay app "$data/Programs/@opencodedesktop/OpenCode.exe"
+package=openai.codex_1.0.0.0_x64__standin
+root="$data/FreeDesktop stand-ins/$package"
+lay app "$root/app/ChatGPT.exe"
+key="$HOME/.mono/registry/CurrentUser/software/classes/local settings/software/microsoft/windows/currentversion/appmodel/repository/packages/$package"
+mkdir -p "$key"
+printf '<values>\n<value name="PackageRootFolder"\ntype="string">%s</value>\n</values>\n' "$root" > "$key/values.xml"
