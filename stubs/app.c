@@ -3,7 +3,7 @@
  * here. stubs/lay.sh puts it where the program looks for each app, under that app's executable
  * name. It notes its arguments and the profile folders it was given (CODEX_HOME, XDG_*_HOME) in
  * stand-in.log inside its data folder, the --user-data-dir it was started with or, without one,
- * ~/.config/<its name>, and then runs until it is ended.
+ * ~/.config/<its name>, and then runs until it is ended, holding 24 MB as an app holds memory.
  */
 #include <libgen.h>
 #include <stdio.h>
@@ -49,5 +49,8 @@ int main(int argc, char **argv) {
             if (getenv(vars[i])) fprintf(f, "%s=%s\n", vars[i], getenv(vars[i]));
         fclose(f);
     }
+    size_t size = 24 << 20;
+    char *held = malloc(size);
+    if (held) memset(held, 1, size);
     for (;;) pause();
 }

@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Lays the stand-ins named in the README where the program looks for what they stand in for:
 # the app stand-in as each app's executable under ~/.local/share (ChatGPT's as a Store package,
-# registered in Mono's file registry). Takes the build's output folder.
+# registered in Mono's file registry), Claude's claude:// link command, the Windows tools in a
+# folder to put on PATH ("FreeDesktop stand-ins/bin"), and the link that makes \\?\ paths name
+# the same folder. Takes the build's output folder.
 set -e
 out=${1:?usage: lay.sh <build output folder>}
 data=${XDG_DATA_HOME:-$HOME/.local/share}
@@ -17,3 +19,12 @@ lay app "$root/app/ChatGPT.exe"
 key="$HOME/.mono/registry/CurrentUser/software/classes/local settings/software/microsoft/windows/currentversion/appmodel/repository/packages/$package"
 mkdir -p "$key"
 printf '<values>\n<value name="PackageRootFolder"\ntype="string">%s</value>\n</values>\n' "$root" > "$key/values.xml"
+key="$HOME/.mono/registry/CurrentUser/software/classes/claude/shell/open/command"
+if [ ! -f "$key/values.xml" ]; then
+    mkdir -p "$key"
+    printf '<values>\n<value name=""\ntype="string">&quot;%s&quot; &quot;%%1&quot;</value>\n</values>\n' "$data/AnthropicClaude/claude.exe" > "$key/values.xml"
+fi
+mkdir -p "$data/FreeDesktop stand-ins/bin"
+cp "$(dirname "$0")"/tools/*.exe "$data/FreeDesktop stand-ins/bin/"
+# Under MONO_IOMAP=all, \\?\/home/x reads as /?/home/x.
+if [ ! -e "/?" ]; then ln -s / "/?" 2>/dev/null || echo "lay.sh: could not link /? to / (needs root); export, clear and remove fail without it" >&2; fi

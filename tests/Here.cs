@@ -23,7 +23,7 @@ namespace FreeDesktop.Tests {
         static Here() {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "data", "FreeDesktop stand-ins", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "lay.sh"))) dir = Path.GetDirectoryName(dir);
             Repo = dir;
@@ -84,6 +84,23 @@ namespace FreeDesktop.Tests {
             return dir;
         }
 
+        // Clicks the button of that text in the next dialog that shows one.
+        public static void Answer(string button) {
+            ThreadPool.QueueUserWorkItem(delegate {
+                for (int i = 0; i < 600; i++, Thread.Sleep(50)) {
+                    bool done = Ui(() => {
+                        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) {
+                            if (f is MainForm || f is TopBar || !f.Visible) continue;
+                            var b = Find<Button>(f, x => x.Text.Replace("&", "") == button);
+                            if (b != null) { b.PerformClick(); return true; }
+                        }
+                        return false;
+                    });
+                    if (done) return;
+                }
+            });
+        }
+
         public static T Find<T>(Control root, Func<T, bool> match) where T : Control {
             foreach (Control c in root.Controls) {
                 T hit = c as T;
@@ -107,12 +124,31 @@ namespace FreeDesktop.Tests {
             Bar = Here.Ui(() => Form.OwnedForms.OfType<TopBar>().Single());
         }
 
+        // On the Profiles tab, selects the profile row of that text and presses the button of that text.
+        public void Click(string row, string button) {
+            Here.Ui(() => {
+                Bar.Selected = Bar.Items.First(t => t.Text == "Profiles");
+                foreach (ListViewItem r in Here.Find<ListView>(Form, l => true).Items) r.Selected = r.Text == row;
+                Here.Find<Button>(Form, b => b.Text == button).PerformClick();
+            });
+        }
+
+        // Status, memory or data folder of a profile row.
+        public string Cell(string row, int column) {
+            return Here.Ui(() => Here.Find<ListView>(Form, l => true).Items.Cast<ListViewItem>().Single(r => r.Text == row).SubItems[column].Text);
+        }
+
+        public string Notice { get { return Here.Ui(() => Here.Find<Label>(Form, l => l.ForeColor == System.Drawing.Color.FromArgb(0, 102, 204)).Text); } }
+
         // Closes the window and forgets the extensions and settings it was given.
         public void Dispose() {
             Here.Ui(() => { Form.Close(); Form.Dispose(); });
+            // The stand-in apps it started are ended.
+            Here.Shell("pkill -9 -f \"^" + Here.Root + "\" || true");
             Extensions.All.Clear();
             if (Directory.Exists(Extensions.Dir)) Directory.Delete(Extensions.Dir, true);
             File.Delete(Paths.SettingsFile);
+            File.Delete(Paths.ConfigFile);
         }
     }
 }
