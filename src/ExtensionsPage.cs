@@ -1,12 +1,17 @@
 /*
  * The Extensions tab: lists the installed extensions with their state, shows the selected one's
- * description, version, author and error, and turns it on or off. Newer compares version texts
- * part by part as numbers.
+ * description, version, author and error, and turns it on or off. A coding agent that Agents.Find
+ * found makes a new extension or changes the selected one from the person's words, its output
+ * shown as it comes; a change keeps the files before it in .backup, so Undo change can put them
+ * back. Newer compares version texts part by part as numbers.
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace FreeDesktop {
@@ -15,7 +20,31 @@ namespace FreeDesktop {
         readonly List<Profile> profiles;
         readonly ListView list;
         readonly Label details;
-        readonly Button toggle;
+        readonly Button toggle, make, change, undo, cancel;
+        readonly ComboBox agents;
+        readonly TextBox output;
+        Process agent;      // the coding agent at work, or null
+
+        /// <summary>
+        /// How an extension is built here, given to the agent after the person's words.
+        /// </summary>
+        const string Guide =
+            "This folder is an extension of FreeDesktop, a Windows program that runs several profiles of desktop AI apps " +
+            "(Claude, ChatGPT, Antigravity, OpenCode) and shows their windows as tabs. Work only in this folder.\n" +
+            "- extension.json holds \"name\", \"description\", \"version\" and \"author\"; keep it valid JSON and fill in the description.\n" +
+            "- The code is every .cs file at the top of the folder, compiled together with the .NET Framework's C# compiler " +
+            "(C# 5: no string interpolation, no => members) against System, System.Core, System.Drawing, System.Windows.Forms " +
+            "and FreeDesktop (namespace FreeDesktop).\n" +
+            "- The first public class with a public void Start(Api api) is created and Start is called once; all work goes through api.\n" +
+            "- Api: Id, Folder, Window (the main Form), Profiles and SelectedProfile (ProfileInfo: App, AppTitle, Name, IsMain, " +
+            "Running, MemoryBytes, DataFolder, Key), Tabs and SelectedTab (TabInfo: Title, App, ProfileName, Handle, Selected); " +
+            "events ProfileStarted, ProfileStopped (Action<ProfileInfo>), TabOpened, TabSelected (Action<TabInfo>); " +
+            "bool StartProfile(string app, string name), void SelectTab(TabInfo tab), bool SendText(TabInfo tab, string text, bool pressEnter), " +
+            "void Notice(string text), void Log(string text), int Scale(int pixels), string Get(string key, string fallback), " +
+            "void Set(string key, string value), void AddPage(string title, Control content), void ShowPage(Control content), " +
+            "void AddBarButton(string text, string tooltip, Action click), void AddProfileButton(string text, Action<ProfileInfo> click), " +
+            "void AddTabMenuItem(string text, Action<TabInfo> click), void Every(int milliseconds, Action tick), void OnStop(Action cleanup).\n" +
+            "- Everything added through api goes away by itself when the extension stops; use OnStop for anything else.";
 
         public ExtensionsPage(List<Install> installs, List<Profile> profiles) {
             this.installs = installs;
@@ -36,7 +65,24 @@ namespace FreeDesktop {
             };
             toggle = new Button { Text = "Turn off", AutoSize = true, MinimumSize = Ui.S(150, 30), Margin = Ui.P(0, 0, 0, 6) };
             toggle.Click += delegate { Toggle(); };
-            buttons.Controls.Add(toggle);
+            make = Command("New extension...", MakeNew);
+            change = Command("Change...", Change);
+            undo = Command("Undo change", Undo);
+            cancel = Command("Cancel", delegate { Agents.Kill(agent); });
+            agents = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.S(150), Margin = Ui.P(0, 12, 0, 6) };
+            foreach (Agent a in Agents.Find(installs, profiles)) agents.Items.Add(a);
+            if (agents.Items.Count > 0) agents.SelectedIndex = 0;
+            var agentsText = new Label {
+                AutoSize = true, MaximumSize = new Size(Ui.S(150), 0),
+                Text = agents.Items.Count > 0 ? "Coding agent:"
+                    : "No coding agent found. FreeDesktop looks for Claude Code (claude.exe), Codex (codex.exe, or the one that comes with ChatGPT) and OpenCode (opencode.exe, or the one that comes with OpenCode)."
+            };
+            buttons.Controls.AddRange(new Control[] { toggle, agentsText, agents, make, change, undo, cancel });
+
+            output = new TextBox {
+                Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Bottom,
+                Height = Ui.S(140), Visible = false
+            };
 
             details = new Label { Dock = DockStyle.Bottom, AutoSize = true, Padding = Ui.P(0, 10, 0, 0) };
             var where = new Label {
@@ -50,9 +96,16 @@ namespace FreeDesktop {
             };
             Controls.Add(list);
             Controls.Add(buttons);
+            Controls.Add(output);
             Controls.Add(details);
             Controls.Add(where);
             Extensions.Changed = delegate { if (IsHandleCreated) BeginInvoke((MethodInvoker)Fill); };
+        }
+
+        Button Command(string text, Action click) {
+            Button b = new Button { Text = text, AutoSize = true, MinimumSize = Ui.S(150, 30), Margin = Ui.P(0, 0, 0, 6) };
+            b.Click += delegate { click(); };
+            return b;
         }
 
         ExtensionEntry Selected {
@@ -84,7 +137,12 @@ namespace FreeDesktop {
 
         void ShowDetails() {
             ExtensionEntry e = Selected;
-            toggle.Enabled = e != null;
+            bool idle = agent == null;
+            toggle.Enabled = e != null && idle;
+            make.Enabled = agents.SelectedItem != null && idle;
+            change.Enabled = agents.SelectedItem != null && e != null && idle;
+            undo.Enabled = e != null && e.HasBackup && idle;
+            cancel.Enabled = !idle;
             toggle.Text = e != null && !e.Enabled ? "Turn on" : "Turn off";
             if (e == null) { details.Text = Extensions.All.Count == 0 ? "No extension is installed." : ""; return; }
             details.Text = e.Name + (e.Version.Length > 0 ? " " + e.Version : "") + (e.Author.Length > 0 ? " by " + e.Author : "")
@@ -97,6 +155,121 @@ namespace FreeDesktop {
             if (e == null) return;
             Extensions.SetEnabled(e, !e.Enabled);
             Fill();
+        }
+
+        // ------------------------------------------------------ coding agent
+
+        void MakeNew() {
+            string[] asked = Ask("New extension", true);
+            if (asked == null) return;
+            // The id comes from the name: "Clock Tab" gives clock-tab, then clock-tab-2 if that is taken.
+            string id = Regex.Replace(asked[0].ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+            if (id.Length == 0) id = "extension";
+            string dir = Path.Combine(Extensions.Dir, id);
+            for (int n = 2; Directory.Exists(dir); n++) dir = Path.Combine(Extensions.Dir, id + "-" + n);
+            Extensions.WriteManifest(dir, new Dictionary<string, object> {
+                { "name", asked[0] }, { "version", "1.0.0" }, { "author", Environment.UserName } });
+            RunAgent(dir, asked[1] + "\n\n" + Guide);
+        }
+
+        void Change() {
+            ExtensionEntry e = Selected;
+            if (e == null) return;
+            string[] asked = Ask("Change " + e.Name, false);
+            if (asked == null) return;
+            // The files before the change are kept, replacing an older backup.
+            string backup = Path.Combine(e.Dir, ".backup");
+            if (Directory.Exists(backup)) Directory.Delete(backup, true);
+            Directory.CreateDirectory(backup);
+            foreach (string f in Directory.GetFiles(e.Dir)) File.Copy(f, Path.Combine(backup, Path.GetFileName(f)));
+            RunAgent(e.Dir, asked[1] + "\n\n" + Guide);
+        }
+
+        void Undo() {
+            ExtensionEntry e = Selected;
+            if (e == null || !e.HasBackup) return;
+            Extensions.Stop(e);
+            string backup = Path.Combine(e.Dir, ".backup");
+            foreach (string f in Directory.GetFiles(e.Dir)) File.Delete(f);
+            foreach (string f in Directory.GetFiles(backup)) File.Copy(f, Path.Combine(e.Dir, Path.GetFileName(f)));
+            Directory.Delete(backup, true);
+            Reload(e.Dir);
+            Say("The change to " + e.Name + " is undone.");
+        }
+
+        void RunAgent(string dir, string prompt) {
+            Agent a = agents.SelectedItem as Agent;
+            if (a == null) return;
+            output.Clear();
+            output.Visible = true;
+            Say(a.Title + " is at work in " + dir + "...");
+            try {
+                // Lines and the end come on other threads.
+                agent = Agents.Run(a, dir, prompt, line => Later(() => Say(line)), code => Later(() => Finished(dir, code)));
+            } catch (Exception ex) {
+                Say("Could not start " + a.Title + ": " + ex.Message);
+            }
+            ShowDetails();
+        }
+
+        void Finished(string dir, int code) {
+            agent = null;
+            Say(code == 0 ? "Done. The extension is loaded again." : "The agent ended with exit code " + code + "; nothing was loaded.");
+            if (code == 0) Reload(dir);
+            ShowDetails();
+        }
+
+        // Stops it, reads its manifest and code afresh and starts it, so the change is live.
+        void Reload(string dir) {
+            Extensions.Load();
+            ExtensionEntry e = Extensions.All.FirstOrDefault(x => x.Dir == dir);
+            if (e == null) return;
+            Extensions.Stop(e);
+            Extensions.Read(e);
+            if (e.Enabled && !Extensions.SafeMode) Extensions.Start(e);
+            Fill();
+            foreach (ListViewItem row in list.Items) row.Selected = row.Tag == e;
+        }
+
+        void Say(string line) {
+            output.AppendText(line.Replace("\n", Environment.NewLine) + Environment.NewLine);
+        }
+
+        void Later(Action work) {
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke((MethodInvoker)delegate { work(); }); }
+            catch (InvalidOperationException) { }
+        }
+
+        // The person's words, with a name for a new extension; null when cancelled.
+        string[] Ask(string title, bool withName) {
+            using (Form dialog = new Form {
+                Text = title, AutoScaleMode = AutoScaleMode.None, Font = Font, FormBorderStyle = FormBorderStyle.FixedDialog,
+                MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent,
+                AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = Ui.P(12)
+            }) {
+                var layout = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill };
+                TextBox name = new TextBox { Width = Ui.S(400) };
+                TextBox words = new TextBox { Width = Ui.S(400), Height = Ui.S(120), Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical };
+                if (withName) {
+                    layout.Controls.Add(new Label { Text = "Name:", AutoSize = true });
+                    layout.Controls.Add(name);
+                }
+                layout.Controls.Add(new Label { Text = withName ? "What should it do?" : "What should change?", AutoSize = true });
+                layout.Controls.Add(words);
+                var row = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill };
+                Button cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
+                Button ok = new Button { Text = "Run agent", AutoSize = true };
+                ok.Click += delegate {
+                    if ((!withName || name.Text.Trim().Length > 0) && words.Text.Trim().Length > 0) dialog.DialogResult = DialogResult.OK;
+                };
+                row.Controls.Add(cancelButton);
+                row.Controls.Add(ok);
+                layout.Controls.Add(row);
+                dialog.Controls.Add(layout);
+                dialog.CancelButton = cancelButton;
+                if (dialog.ShowDialog(this) != DialogResult.OK) return null;
+                return new[] { name.Text.Trim(), words.Text.Trim() };
+            }
         }
 
         /// <summary>

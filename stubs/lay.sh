@@ -24,6 +24,11 @@ if [ ! -f "$key/values.xml" ]; then
     mkdir -p "$key"
     printf '<values>\n<value name=""\ntype="string">&quot;%s&quot; &quot;%%1&quot;</value>\n</values>\n' "$data/AnthropicClaude/claude.exe" > "$key/values.xml"
 fi
+# The coding agents where the program looks: claude.exe in ~/.local/bin, and the ones in the
+# "resources" folders beside the ChatGPT and OpenCode stand-ins.
+lay agent.exe "$HOME/.local/bin/claude.exe"
+lay agent.exe "$root/app/resources/codex.exe"
+lay agent.exe "$data/Programs/@opencodedesktop/resources/opencode-cli.exe"
 mkdir -p "$data/FreeDesktop stand-ins/bin"
 cp "$(dirname "$0")"/tools/*.exe "$data/FreeDesktop stand-ins/bin/"
 # Under MONO_IOMAP=all, \\?\/home/x reads as /?/home/x.
