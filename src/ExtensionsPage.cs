@@ -3,13 +3,16 @@
  * description, version, author and error, and turns it on or off. A coding agent that Agents.Find
  * found makes a new extension or changes the selected one from the person's words, its output
  * shown as it comes; a change keeps the files before it in .backup, so Undo change can put them
- * back. Newer compares version texts part by part as numbers.
+ * back. The selected extension can be published to the store or exported as a zip file, and the
+ * Store lists the store's catalog to install from, or to update an installed store extension when
+ * the store has a newer version. Newer compares version texts part by part as numbers.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -20,10 +23,11 @@ namespace FreeDesktop {
         readonly List<Profile> profiles;
         readonly ListView list;
         readonly Label details;
-        readonly Button toggle, make, change, undo, cancel;
+        readonly Button toggle, make, change, undo, cancel, publish, export, store;
         readonly ComboBox agents;
         readonly TextBox output;
         Process agent;      // the coding agent at work, or null
+        bool publishing;
 
         /// <summary>
         /// How an extension is built here, given to the agent after the person's words.
@@ -77,7 +81,11 @@ namespace FreeDesktop {
                 Text = agents.Items.Count > 0 ? "Coding agent:"
                     : "No coding agent found. FreeDesktop looks for Claude Code (claude.exe), Codex (codex.exe, or the one that comes with ChatGPT) and OpenCode (opencode.exe, or the one that comes with OpenCode)."
             };
-            buttons.Controls.AddRange(new Control[] { toggle, agentsText, agents, make, change, undo, cancel });
+            publish = Command("Publish", Publish);
+            export = Command("Export...", Export);
+            store = Command("Store...", ShowStore);
+            publish.Margin = Ui.P(0, 12, 0, 6);
+            buttons.Controls.AddRange(new Control[] { toggle, agentsText, agents, make, change, undo, cancel, publish, export, store });
 
             output = new TextBox {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Bottom,
@@ -137,12 +145,14 @@ namespace FreeDesktop {
 
         void ShowDetails() {
             ExtensionEntry e = Selected;
-            bool idle = agent == null;
+            bool idle = agent == null && !publishing;
             toggle.Enabled = e != null && idle;
             make.Enabled = agents.SelectedItem != null && idle;
             change.Enabled = agents.SelectedItem != null && e != null && idle;
             undo.Enabled = e != null && e.HasBackup && idle;
-            cancel.Enabled = !idle;
+            cancel.Enabled = agent != null;
+            publish.Enabled = e != null && idle;
+            export.Enabled = e != null;
             toggle.Text = e != null && !e.Enabled ? "Turn on" : "Turn off";
             if (e == null) { details.Text = Extensions.All.Count == 0 ? "No extension is installed." : ""; return; }
             details.Text = e.Name + (e.Version.Length > 0 ? " " + e.Version : "") + (e.Author.Length > 0 ? " by " + e.Author : "")
@@ -155,6 +165,119 @@ namespace FreeDesktop {
             if (e == null) return;
             Extensions.SetEnabled(e, !e.Enabled);
             Fill();
+        }
+
+        // ------------------------------------------------------ sharing
+
+        // Publish talks to the store for a while, so it runs off the UI thread; its lines come as they are said.
+        void Publish() {
+            ExtensionEntry e = Selected;
+            if (e == null) return;
+            output.Clear();
+            output.Visible = true;
+            Say("Publishing " + e.Name + "...");
+            publishing = true;
+            ShowDetails();
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate {
+                string result;
+                try { result = Publisher.Publish(e, line => Later(() => Say(line))); }
+                catch (Exception ex) { result = "Could not publish: " + ex.Message; }
+                Later(() => {
+                    publishing = false;
+                    Say(result);
+                    Extensions.Read(e);
+                    Fill();
+                });
+            });
+        }
+
+        void Export() {
+            ExtensionEntry e = Selected;
+            if (e == null) return;
+            using (SaveFileDialog save = new SaveFileDialog { Filter = "ZIP archive|*.zip", FileName = e.Id + ".zip" }) {
+                if (save.ShowDialog(this) != DialogResult.OK) return;
+                try {
+                    Export(e, save.FileName);
+                    output.Visible = true;
+                    Say(e.Name + " is exported to " + save.FileName + ".");
+                } catch (Exception ex) { Program.Error("Export failed: " + ex.Message); }
+            }
+        }
+
+        // A zip of extension.json and the top-level .cs files: what it takes to run it elsewhere.
+        public static void Export(ExtensionEntry e, string zip) {
+            if (File.Exists(zip)) File.Delete(zip);
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+                foreach (string f in Directory.GetFiles(e.Dir).Where(f => f.EndsWith(".cs") || Path.GetFileName(f) == "extension.json"))
+                    archive.CreateEntryFromFile(f, Path.GetFileName(f));
+        }
+
+        void ShowStore() {
+            using (Form dialog = new Form {
+                Text = "Store", AutoScaleMode = AutoScaleMode.None, Font = Font, StartPosition = FormStartPosition.CenterParent,
+                ShowInTaskbar = false, MinimizeBox = false, Size = Ui.S(640, 420), Padding = Ui.P(12)
+            }) {
+                var items = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, Dock = DockStyle.Fill };
+                items.Columns.Add("Extension", Ui.S(180));
+                items.Columns.Add("Version", Ui.S(70));
+                items.Columns.Add("Author", Ui.S(110));
+                items.Columns.Add("Here", Ui.S(150));
+                var about = new Label { Dock = DockStyle.Bottom, AutoSize = true, MaximumSize = new Size(Ui.S(600), 0), Padding = Ui.P(0, 8, 0, 0) };
+                var row = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Bottom, Padding = Ui.P(0, 8, 0, 0) };
+                Button close = new Button { Text = "Close", DialogResult = DialogResult.Cancel, AutoSize = true };
+                Button install = new Button { Text = "Install", AutoSize = true, Enabled = false };
+                Button update = new Button { Text = "Update", AutoSize = true, Enabled = false };
+                row.Controls.AddRange(new Control[] { close, update, install });
+                dialog.Controls.Add(items);
+                dialog.Controls.Add(about);
+                dialog.Controls.Add(row);
+                dialog.CancelButton = close;
+
+                Action fill = null;
+                Func<StoreItem> picked = () => items.SelectedItems.Count == 1 ? (StoreItem)items.SelectedItems[0].Tag : null;
+                Func<StoreItem, ExtensionEntry> local = x => Extensions.All.FirstOrDefault(e => e.Id == x.Id);
+                // Update is offered for a copy from the store that the store has a newer version of.
+                Func<StoreItem, bool> newer = x => local(x) != null && local(x).Source == "store" && Newer(x.Version, local(x).Version);
+                items.SelectedIndexChanged += delegate {
+                    StoreItem x = picked();
+                    install.Enabled = x != null && local(x) == null;
+                    update.Enabled = x != null && newer(x);
+                    about.Text = x == null ? "" : x.Name + " " + x.Version + " by " + x.Author + "\n" + x.Description;
+                };
+                Action<StoreItem> get = x => {
+                    try {
+                        ExtensionEntry old = local(x);
+                        if (old != null) Extensions.Stop(old);
+                        string dir = Publisher.Install(x);
+                        Extensions.Load();
+                        ExtensionEntry e = Extensions.All.First(y => y.Dir == dir);
+                        Extensions.Read(e);
+                        if (e.Enabled && !Extensions.SafeMode) Extensions.Start(e);
+                        about.Text = e.Name + " " + e.Version + (e.Running ? " is installed and running." : " is installed but not running: " + e.Error);
+                    } catch (Exception ex) { about.Text = "Could not install " + x.Name + ": " + ex.Message; }
+                    Fill();
+                    fill();
+                };
+                install.Click += delegate { if (picked() != null) get(picked()); };
+                update.Click += delegate { if (picked() != null) get(picked()); };
+                fill = delegate {
+                    string keep = picked() != null ? picked().Id : null;
+                    items.Items.Clear();
+                    try {
+                        foreach (StoreItem x in Publisher.Catalog()) {
+                            var item = new ListViewItem(x.Name) { Tag = x };
+                            item.SubItems.Add(x.Version);
+                            item.SubItems.Add(x.Author);
+                            item.SubItems.Add(local(x) == null ? "" : newer(x) ? "update to " + x.Version : "installed " + local(x).Version);
+                            items.Items.Add(item);
+                            if (x.Id == keep) item.Selected = true;
+                        }
+                        if (items.Items.Count == 0) about.Text = "The store has no extension yet.";
+                    } catch (Exception ex) { about.Text = "Could not read the store: " + ex.Message; }
+                };
+                fill();
+                dialog.ShowDialog(this);
+            }
         }
 
         // ------------------------------------------------------ coding agent

@@ -24,7 +24,7 @@ namespace FreeDesktop {
         /// after a restart.
         /// </summary>
         static readonly string Repo = Settings.Get("store-repo", "store-owner/freedesktop");
-        const string GitHub = "https://api.github.com/";
+        static readonly string GitHub = Settings.Get("store-api", "https://api.github.com/");
         const string Folder = "extensions/";   // every extension's folder inside the repository
 
         // gh already has to be installed and signed in to work on the store; the app reuses its token
@@ -60,7 +60,8 @@ namespace FreeDesktop {
             // Every path is relative to the API root, for example "repos/owner/name/contents/...".
             var req = (HttpWebRequest)WebRequest.Create(GitHub + path);
             req.Method = method; req.UserAgent = "FreeDesktop"; req.Accept = "application/vnd.github+json";
-            req.Headers["Authorization"] = "Bearer " + token;
+            // Reading the store needs no sign-in, so no token is sent then.
+            if (token != null) req.Headers["Authorization"] = "Bearer " + token;
             req.Headers["X-GitHub-Api-Version"] = "2022-11-28";
             if (body != null) {
                 var data = Encoding.UTF8.GetBytes(Json().Serialize(body));
@@ -89,6 +90,45 @@ namespace FreeDesktop {
                     } } catch (Exception) { }
                 throw new InvalidOperationException("GitHub answered " + msg + " (" + method + " " + path + ")");
             }
+        }
+
+        // The entries of the catalog file as the contents API answered it; none when it is missing.
+        static List<Dictionary<string, object>> Entries(Dictionary<string, object> cur) {
+            var all = new List<Dictionary<string, object>>();
+            if (cur != null) {
+                // The contents API returns base64 split into lines, so the newlines are removed
+                // before decoding.
+                var text = Encoding.UTF8.GetString(Convert.FromBase64String(Str(cur, "content").Replace("\n", "")));
+                var root = Json().DeserializeObject(text) as Dictionary<string, object>;
+                if (root != null && root.ContainsKey("extensions"))
+                    all.AddRange(((object[])root["extensions"]).OfType<Dictionary<string, object>>());
+            }
+            return all;
+        }
+
+        // ---- the store, read without signing in --------------------------------------------
+        public static List<StoreItem> Catalog() {
+            return Entries(Call(null, "GET", "repos/" + Repo + "/contents/extensions/index.json", null, true)).Select(x => new StoreItem {
+                Id = Str(x, "id"), Name = Str(x, "name") ?? Str(x, "id"), Description = Str(x, "description") ?? "",
+                Author = Str(x, "author") ?? "", Version = Str(x, "version") ?? "",
+                Files = x.ContainsKey("files") && x["files"] is object[] ? ((object[])x["files"]).Select(f => f.ToString()).ToArray() : new string[0]
+            }).Where(x => x.Id != null).ToList();
+        }
+
+        // Fetches each listed file into extensions/<id>/ and writes extension.json from the listing.
+        public static string Install(StoreItem item) {
+            string dir = Path.Combine(Extensions.Dir, item.Id);
+            // The same names Publish uploads; anything else could reach outside the folder.
+            if (!Regex.IsMatch(item.Id, @"^[\w.-]+$") || item.Id.Trim('.').Length == 0 || item.Files.Any(f => !Regex.IsMatch(f, @"^[\w.-]+\.cs$")))
+                throw new InvalidOperationException("the store's entry for " + item.Id + " names files that cannot be installed.");
+            var files = item.Files.ToDictionary(f => f, f => Convert.FromBase64String(
+                Str(Call(null, "GET", "repos/" + Repo + "/contents/" + Folder + item.Id + "/" + f, null, false), "content").Replace("\n", "")));
+            Directory.CreateDirectory(dir);
+            foreach (var f in Directory.GetFiles(dir, "*.cs")) File.Delete(f);
+            foreach (var f in files) File.WriteAllBytes(Path.Combine(dir, f.Key), f.Value);
+            Extensions.WriteManifest(dir, new Dictionary<string, object> { { "name", item.Name }, { "description", item.Description },
+                { "version", item.Version }, { "author", item.Author }, { "source", "store" } });
+            return dir;
         }
 
         static string Str(Dictionary<string, object> m, string key) {
@@ -127,15 +167,7 @@ namespace FreeDesktop {
 
             // ---- the catalog file, read fresh from the store ------------------------------
             var cur = Call(token, "GET", "repos/" + Repo + "/contents/extensions/index.json?ref=" + def, null, true);
-            var all = new List<Dictionary<string, object>>();
-            if (cur != null) {
-                // The contents API returns base64 split into lines, so the newlines are removed
-                // before decoding.
-                var text = Encoding.UTF8.GetString(Convert.FromBase64String(Str(cur, "content").Replace("\n", "")));
-                var root = Json().DeserializeObject(text) as Dictionary<string, object>;
-                if (root != null && root.ContainsKey("extensions"))
-                    all.AddRange(((object[])root["extensions"]).OfType<Dictionary<string, object>>());
-            }
+            var all = Entries(cur);
 
             var man = Extensions.Manifest(e.Dir);
             string name = Str(man, "name") ?? e.Name;

@@ -27,9 +27,10 @@ fi
 # The coding agents where the program looks: claude.exe in ~/.local/bin, and the ones in the
 # "resources" folders beside the ChatGPT and OpenCode stand-ins.
 lay agent.exe "$HOME/.local/bin/claude.exe"
+cp "$(dirname "$0")/tools/gh.exe" "$HOME/.local/bin/gh.exe"
 lay agent.exe "$root/app/resources/codex.exe"
 lay agent.exe "$data/Programs/@opencodedesktop/resources/opencode-cli.exe"
 mkdir -p "$data/FreeDesktop stand-ins/bin"
-cp "$(dirname "$0")"/tools/*.exe "$data/FreeDesktop stand-ins/bin/"
+cp "$(dirname "$0")"/tools/{taskkill,explorer,winget}.exe "$data/FreeDesktop stand-ins/bin/"
 # Under MONO_IOMAP=all, \\?\/home/x reads as /?/home/x.
 if [ ! -e "/?" ]; then ln -s / "/?" 2>/dev/null || echo "lay.sh: could not link /? to / (needs root); export, clear and remove fail without it" >&2; fi
