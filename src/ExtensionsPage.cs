@@ -65,7 +65,7 @@ namespace FreeDesktop {
 
             var buttons = new FlowLayoutPanel {
                 FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right, AutoSize = true,
-                Padding = Ui.P(8, 0, 0, 0), WrapContents = false
+                Padding = Ui.P(8, 0, 0, 0), WrapContents = false, AutoScroll = true
             };
             toggle = new Button { Text = "Turn off", AutoSize = true, MinimumSize = Ui.S(150, 30), Margin = Ui.P(0, 0, 0, 6) };
             toggle.Click += delegate { Toggle(); };
@@ -73,7 +73,7 @@ namespace FreeDesktop {
             change = Command("Change...", Change);
             undo = Command("Undo change", Undo);
             cancel = Command("Cancel", delegate { Agents.Kill(agent); });
-            agents = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.S(150), Margin = Ui.P(0, 12, 0, 6) };
+            agents = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.S(150), Margin = Ui.P(0, 0, 0, 6) };
             foreach (Agent a in Agents.Find(installs, profiles)) agents.Items.Add(a);
             if (agents.Items.Count > 0) agents.SelectedIndex = 0;
             var agentsText = new Label {
@@ -84,8 +84,8 @@ namespace FreeDesktop {
             publish = Command("Publish", Publish);
             export = Command("Export...", Export);
             store = Command("Store...", ShowStore);
-            publish.Margin = Ui.P(0, 12, 0, 6);
-            buttons.Controls.AddRange(new Control[] { toggle, agentsText, agents, make, change, undo, cancel, publish, export, store });
+            agentsText.Margin = Ui.P(0, 8, 0, 2);
+            buttons.Controls.AddRange(new Control[] { toggle, store, publish, export, agentsText, agents, make, change, undo, cancel });
 
             output = new TextBox {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Bottom,
