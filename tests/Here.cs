@@ -72,7 +72,7 @@ namespace FreeDesktop.Tests {
         public static void Until(Func<bool> condition, int seconds = 30) {
             for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(50))
                 if (Ui(condition)) return;
-            Assert.True(false, "timed out");
+            Assert.Fail("timed out");
         }
 
         // An extension folder with the given code.
