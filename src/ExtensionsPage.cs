@@ -19,8 +19,6 @@ using System.Windows.Forms;
 
 namespace FreeDesktop {
     internal sealed class ExtensionsPage : Panel {
-        readonly List<Install> installs;
-        readonly List<Profile> profiles;
         readonly ListView list;
         readonly Label details;
         readonly Button toggle, make, change, undo, cancel, publish, export, store;
@@ -51,8 +49,6 @@ namespace FreeDesktop {
             "- Everything added through api goes away by itself when the extension stops; use OnStop for anything else.";
 
         public ExtensionsPage(List<Install> installs, List<Profile> profiles) {
-            this.installs = installs;
-            this.profiles = profiles;
             Dock = DockStyle.Fill;
 
             list = new ListView {
@@ -67,8 +63,7 @@ namespace FreeDesktop {
                 FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right, AutoSize = true,
                 Padding = Ui.P(8, 0, 0, 0), WrapContents = false, AutoScroll = true
             };
-            toggle = new Button { Text = "Turn off", AutoSize = true, MinimumSize = Ui.S(150, 30), Margin = Ui.P(0, 0, 0, 6) };
-            toggle.Click += delegate { Toggle(); };
+            toggle = Command("Turn off", Toggle);
             make = Command("New extension...", MakeNew);
             change = Command("Change...", Change);
             undo = Command("Undo change", Undo);
