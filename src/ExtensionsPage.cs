@@ -244,13 +244,10 @@ namespace FreeDesktop {
                         ExtensionEntry old = local(x);
                         if (old != null) Extensions.Stop(old);
                         string dir = Publisher.Install(x);
-                        Extensions.Load();
+                        Reload(dir);
                         ExtensionEntry e = Extensions.All.First(y => y.Dir == dir);
-                        Extensions.Read(e);
-                        if (e.Enabled && !Extensions.SafeMode) Extensions.Start(e);
                         about.Text = e.Name + " " + e.Version + (e.Running ? " is installed and running." : " is installed but not running: " + e.Error);
                     } catch (Exception ex) { about.Text = "Could not install " + x.Name + ": " + ex.Message; }
-                    Fill();
                     fill();
                 };
                 install.Click += delegate { if (picked() != null) get(picked()); };
