@@ -29,8 +29,7 @@ namespace FreeDesktop.Tests {
 
         static ExtensionsPage Page(Window w, string agent) {
             return Here.Ui(() => {
-                w.Bar.Selected = w.Bar.Items.First(t => t.Text == "Extensions");
-                var page = Here.Find<ExtensionsPage>(w.Form, p => true);
+                var page = w.ShowExtensions();
                 var agents = Here.Find<ComboBox>(page, c => true);
                 agents.SelectedItem = agents.Items.Cast<Agent>().First(a => a.Title == agent);
                 return page;

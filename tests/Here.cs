@@ -124,6 +124,12 @@ namespace FreeDesktop.Tests {
             Bar = Here.Ui(() => Form.OwnedForms.OfType<TopBar>().Single());
         }
 
+        // Brings up the Extensions tab, as a click on it does, and hands its page; on the UI thread.
+        public ExtensionsPage ShowExtensions() {
+            Bar.Selected = Bar.Items.First(t => t.Text == "Extensions");
+            return Here.Find<ExtensionsPage>(Form, p => true);
+        }
+
         // On the Profiles tab, selects the profile row of that text and presses the button of that text.
         public void Click(string row, string button) {
             Here.Ui(() => {

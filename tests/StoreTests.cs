@@ -64,8 +64,7 @@ namespace FreeDesktop.Tests {
         static ExtensionsPage Page(Window w, string select) {
             Here.Until(() => Extensions.All.Any(e => e.Id == select));
             return Here.Ui(() => {
-                w.Bar.Selected = w.Bar.Items.First(t => t.Text == "Extensions");
-                var page = Here.Find<ExtensionsPage>(w.Form, p => true);
+                var page = w.ShowExtensions();
                 page.Fill();
                 foreach (ListViewItem row in Here.Find<ListView>(page, l => true).Items) row.Selected = ((ExtensionEntry)row.Tag).Id == select;
                 return page;
@@ -151,8 +150,7 @@ namespace FreeDesktop.Tests {
                 });
             });
             Here.Ui(() => {
-                w.Bar.Selected = w.Bar.Items.First(t => t.Text == "Extensions");
-                Here.Find<Button>(Here.Find<ExtensionsPage>(w.Form, p => true), b => b.Text == "Store...").PerformClick();
+                Here.Find<Button>(w.ShowExtensions(), b => b.Text == "Store...").PerformClick();
             });
             return here;
         }
