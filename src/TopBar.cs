@@ -130,12 +130,15 @@ namespace FreeDesktop {
             Invalidate();
         }
 
-        // The place of each tab, left to right after the icon, in Items order.
+        // The place of each tab, left to right after the icon, in Items order. Tabs that do not
+        // fit left of the buttons share that room evenly.
         void Measure(Graphics g) {
             cells.Clear();
             int x = icon != null ? Ui.S(36) : Ui.S(6);
-            foreach (TabItem t in items) {
-                int width = Math.Max(Ui.S(80), Math.Min(Ui.S(220), (int)g.MeasureString(t.Text ?? "", Font).Width + Ui.S(30)));
+            List<int> widths = items.Select(t => Math.Max(Ui.S(80), Math.Min(Ui.S(220), (int)g.MeasureString(t.Text ?? "", Font).Width + Ui.S(30)))).ToList();
+            int room = right.Left - x - Ui.S(2) * items.Count;
+            if (widths.Sum() > room) widths = widths.Select(w => Math.Max(1, room / items.Count)).ToList();
+            foreach (int width in widths) {
                 cells.Add(new Rectangle(x, Ui.S(4), width, Height - Ui.S(4)));
                 x += width + Ui.S(2);
             }

@@ -4,6 +4,7 @@
  * name. It notes its arguments and the profile folders it was given (CODEX_HOME, XDG_*_HOME) in
  * stand-in.log inside its data folder, the --user-data-dir it was started with or, without one,
  * ~/.config/<its name>, and then runs until it is ended, holding 24 MB as an app holds memory.
+ * The user32 stand-in (stubs/user32.c) gives it its one window; WM_CLOSE to that window ends it.
  */
 #include <libgen.h>
 #include <stdio.h>
@@ -12,6 +13,9 @@
 #include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
+
+/* The user32 stand-in tells the processes of this program by this text in their executable. */
+__attribute__((used)) static const char marker[] = "FreeDesktop app stand-in";
 
 static void make_dirs(const char *path) {
     char buf[4096];

@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using Xunit;
 
 namespace FreeDesktop.Tests {
@@ -35,6 +37,23 @@ namespace FreeDesktop.Tests {
 
                     bar.MoveTo(loading, 0);
                     Assert.Equal(new[] { "Loading", "Page" }, bar.Items.Select(t => t.Text));
+                }
+            });
+        }
+
+        [Fact]
+        public void Many_tabs_share_the_room_left_of_the_toggles_and_each_can_be_selected() {
+            Here.Ui(() => {
+                using (var bar = new TopBar(null)) {
+                    bar.Width = Ui.S(600);
+                    var all = Enumerable.Range(1, 10).Select(i => Tab("Claude · Profile number " + i, true)).ToList();
+                    foreach (TabItem t in all) bar.Add(t);
+                    int room = Here.Find<FlowLayoutPanel>(bar, p => true).Left - Ui.S(6);
+                    var down = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+                    for (int i = 0; i < all.Count; i++) {
+                        down.Invoke(bar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, Ui.S(6) + room * (2 * i + 1) / 20, bar.Height / 2, 0) });
+                        Assert.Same(all[i], bar.Selected);
+                    }
                 }
             });
         }

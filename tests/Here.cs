@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -101,6 +102,13 @@ namespace FreeDesktop.Tests {
             });
         }
 
+        // Clicks the item of that text in the open tab menu; Mono keeps every tool strip in ToolStripManager.
+        public static void Menu(string item) {
+            Ui(() => ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+                .Select(r => r.Target).OfType<ContextMenuStrip>().Where(m => m.Visible)
+                .SelectMany(m => m.Items.Cast<ToolStripItem>()).First(i => i.Text == item).PerformClick());
+        }
+
         public static T Find<T>(Control root, Func<T, bool> match) where T : Control {
             foreach (Control c in root.Controls) {
                 T hit = c as T;
@@ -137,6 +145,11 @@ namespace FreeDesktop.Tests {
                 foreach (ListViewItem r in Here.Find<ListView>(Form, l => true).Items) r.Selected = r.Text == row;
                 Here.Find<Button>(Form, b => b.Text == button).PerformClick();
             });
+        }
+
+        // Raises one of the bar's events, as a click on the bar does.
+        public void Raise(string name, params object[] args) {
+            Here.Ui(() => ((Delegate)typeof(TopBar).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Bar)).DynamicInvoke(args));
         }
 
         // Status, memory or data folder of a profile row.
