@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
 # Lays the stand-ins named in the README where the program looks for what they stand in for:
-# the app stand-in as each app's executable under ~/.local/share (ChatGPT's as a Store package,
-# registered in Mono's file registry), Claude's claude:// link command, the Windows tools in a
-# folder to put on PATH ("FreeDesktop stand-ins/bin"), and the link that makes \\?\ paths name
-# the same folder. Takes the build's output folder.
+# the app stand-in as each app's executable under ~/.local/share (ChatGPT's as a Store package with
+# its AppxManifest.xml, registered in Mono's file registry), Claude's claude:// link command, the
+# Windows tools in a folder to put on PATH ("FreeDesktop stand-ins/bin"), and the link that makes
+# \\?\ paths name the same folder. Takes the build's output folder.
 set -e
 out=${1:?usage: lay.sh <build output folder>}
 data=${XDG_DATA_HOME:-$HOME/.local/share}
@@ -16,6 +16,7 @@ lay app "$data/Programs/@opencodedesktop/OpenCode.exe"
 package=openai.codex_1.0.0.0_x64__standin
 root="$data/FreeDesktop stand-ins/$package"
 lay app "$root/app/ChatGPT.exe"
+printf '<Package><Applications><Application Id="App" Executable="app\\ChatGPT.exe"/></Applications></Package>\n' > "$root/AppxManifest.xml"
 key="$HOME/.mono/registry/CurrentUser/software/classes/local settings/software/microsoft/windows/currentversion/appmodel/repository/packages/$package"
 mkdir -p "$key"
 printf '<values>\n<value name="PackageRootFolder"\ntype="string">%s</value>\n</values>\n' "$root" > "$key/values.xml"

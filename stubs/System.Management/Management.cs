@@ -2,7 +2,8 @@
  * Stand-in for WMI's System.Management off Windows, where the framework's throws. It answers only
  * "SELECT ... FROM Win32_Process", from /proc: each live process as a ManagementObject whose
  * indexer gives ProcessId, ParentProcessId, Name, ExecutablePath, CommandLine and PrivatePageCount,
- * read when asked. Only the members the program calls are here.
+ * all read when the query runs; a process that ends meanwhile is not listed. Only the members the
+ * program calls are here.
  */
 using System;
 using System.Collections;
@@ -24,7 +25,8 @@ namespace System.Management {
             var all = new List<ManagementObject>();
             foreach (string dir in Directory.GetDirectories("/proc")) {
                 uint pid;
-                if (uint.TryParse(Path.GetFileName(dir), out pid)) all.Add(new ManagementObject(pid));
+                ManagementObject process = uint.TryParse(Path.GetFileName(dir), out pid) ? ManagementObject.Of(pid) : null;
+                if (process != null) all.Add(process);
             }
             return new ManagementObjectCollection(all);
         }
@@ -43,37 +45,37 @@ namespace System.Management {
     }
 
     public class ManagementObject : IDisposable {
-        readonly uint pid;
+        readonly Dictionary<string, object> values;
 
-        internal ManagementObject(uint pid) { this.pid = pid; }
+        ManagementObject(Dictionary<string, object> values) { this.values = values; }
 
-        string Proc(string name) { return "/proc/" + pid + "/" + name; }
+        // What /proc says now, or null for a process that has gone or goes while it is read.
+        internal static ManagementObject Of(uint pid) {
+            Func<string, string> proc = name => "/proc/" + pid + "/" + name;
+            try {
+                // The fields after the name, which sits in brackets and may hold spaces.
+                string stat = File.ReadAllText(proc("stat"));
+                string target = Link(proc("exe"));
+                string exe = target == null ? null : Regex.Replace(target, @" \(deleted\)$", "");
+                string[] args = File.ReadAllText(proc("cmdline")).TrimEnd('\0').Split('\0');
+                // The process's own anonymous memory, as Windows counts private bytes.
+                Match m = Regex.Match(File.ReadAllText(proc("status")), @"^RssAnon:\s+(\d+) kB", RegexOptions.Multiline);
+                var values = new Dictionary<string, object> {
+                    { "ProcessId", pid },
+                    { "ParentProcessId", uint.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) },
+                    { "Name", exe != null ? Path.GetFileName(exe) : File.ReadAllText(proc("comm")).Trim() },
+                    { "ExecutablePath", exe },
+                    { "CommandLine", args.Length == 1 && args[0].Length == 0 ? null : string.Join(" ", args.Select(Quote)) },
+                    { "PrivatePageCount", m.Success ? ulong.Parse(m.Groups[1].Value) * 1024 : (object)null },
+                };
+                return File.Exists(proc("stat")) ? new ManagementObject(values) : null;
+            } catch (Exception) { return null; }
+        }
 
-        // What /proc says, or null for a process that has gone or may not be read.
         public object this[string property] {
             get {
-                try {
-                    switch (property) {
-                        case "ProcessId": return pid;
-                        case "ParentProcessId":
-                            // The fields after the name, which sits in brackets and may hold spaces.
-                            string stat = File.ReadAllText(Proc("stat"));
-                            return uint.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
-                        case "Name":
-                            string exe = (string)this["ExecutablePath"];
-                            return exe != null ? Path.GetFileName(exe) : File.ReadAllText(Proc("comm")).Trim();
-                        case "ExecutablePath":
-                            string target = Link(Proc("exe"));
-                            return target == null ? null : Regex.Replace(target, @" \(deleted\)$", "");
-                        case "CommandLine":
-                            string[] args = File.ReadAllText(Proc("cmdline")).TrimEnd('\0').Split('\0');
-                            return args.Length == 1 && args[0].Length == 0 ? null : string.Join(" ", args.Select(Quote));
-                        case "PrivatePageCount":
-                            // The process's own anonymous memory, as Windows counts private bytes.
-                            Match m = Regex.Match(File.ReadAllText(Proc("status")), @"^RssAnon:\s+(\d+) kB", RegexOptions.Multiline);
-                            return m.Success ? ulong.Parse(m.Groups[1].Value) * 1024 : (object)null;
-                    }
-                } catch (Exception) { return null; }
+                object value;
+                if (values.TryGetValue(property, out value)) return value;
                 throw new ManagementException("Not found: " + property);
             }
         }
