@@ -97,11 +97,13 @@ namespace FreeDesktop
         // <appdata>\<prefix><Name> for the first of a name, <appdata>\<prefix><Name>-2 and up after that.
         public static Profile Add(List<Profile> list, AppDef app, string name)
         {
-            // Runs of spaces become one hyphen: "My  Work" gives "My-Work". If that folder exists,
-            // "My-Work-2", "My-Work-3" and so on are tried until one is free.
+            // Runs of spaces become one hyphen: "My  Work" gives "My-Work". If that folder exists or
+            // a listed profile has it, "My-Work-2", "My-Work-3" and so on are tried until one is free.
             string clean = Regex.Replace(name.Trim(), "[ ]+", "-");
             string dir = Path.Combine(Paths.AppData, app.DirPrefix + clean);
-            for (int n = 2; Directory.Exists(dir); n++)
+            Func<string, bool> taken = d => Directory.Exists(d) || list.Any(x => x.Dir != null
+                && string.Equals(Launcher.Normalize(x.Dir), Launcher.Normalize(d), StringComparison.OrdinalIgnoreCase));
+            for (int n = 2; taken(dir); n++)
                 dir = Path.Combine(Paths.AppData, app.DirPrefix + clean + "-" + n);
             var p = new Profile { App = app, Name = name.Trim(), Dir = dir };
             list.Add(p);
