@@ -202,7 +202,7 @@ namespace FreeDesktop {
 
       var buttons = new FlowLayoutPanel {
         FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right, AutoSize = true,
-        Padding = Ui.P(8, 0, 0, 0), WrapContents = false
+        Padding = Ui.P(8, 0, 0, 0), WrapContents = false, AutoScroll = true
       };
       Button add = MakeButton("New profile...", delegate { AddProfile(); });
       start = MakeButton("Start", delegate { StartSelected(); });
@@ -733,9 +733,10 @@ namespace FreeDesktop {
       // For the main profile no data folder is passed to Launcher.Close, only the process id.
       string dir = p.IsMain ? null : p.Dir;
       Background("Closing " + p.Display + "...", () => Launcher.Close(mainId, dir), delegate(Exception e) {
-        // Taken out of the list now, so the buttons follow without waiting for the next check.
-        running.Remove(p.Key);
+        // Taken out of the list now, so the buttons follow without waiting for the next check;
+        // extensions hear of it here, since that check then sees no change.
         memory.Remove(p.Key);
+        if (running.Remove(p.Key) && e == null) Extensions.ProfileChanged(InfoOf(p), false);
         RefreshStatus();
         Notice(e == null ? p.Display + " is closed." : "Could not close " + p.Display + ": " + e.Message);
       });
