@@ -239,16 +239,19 @@ namespace FreeDesktop {
                     update.Enabled = x != null && newer(x);
                     about.Text = x == null ? "" : x.Name + " " + x.Version + " by " + x.Author + "\n" + x.Description;
                 };
+                // The result stays on screen after the list is filled again, which selects the item.
                 Action<StoreItem> get = x => {
+                    string result;
                     try {
                         ExtensionEntry old = local(x);
                         if (old != null) Extensions.Stop(old);
                         string dir = Publisher.Install(x);
                         Reload(dir);
                         ExtensionEntry e = Extensions.All.First(y => y.Dir == dir);
-                        about.Text = e.Name + " " + e.Version + (e.Running ? " is installed and running." : " is installed but not running: " + e.Error);
-                    } catch (Exception ex) { about.Text = "Could not install " + x.Name + ": " + ex.Message; }
+                        result = e.Name + " " + e.Version + (e.Running ? " is installed and running." : " is installed but not running: " + e.Error);
+                    } catch (Exception ex) { result = "Could not install " + x.Name + ": " + ex.Message; }
                     fill();
+                    about.Text = result;
                 };
                 install.Click += delegate { if (picked() != null) get(picked()); };
                 update.Click += delegate { if (picked() != null) get(picked()); };
@@ -284,7 +287,7 @@ namespace FreeDesktop {
             for (int n = 2; Directory.Exists(dir); n++) dir = Path.Combine(Extensions.Dir, id + "-" + n);
             Extensions.WriteManifest(dir, new Dictionary<string, object> {
                 { "name", asked[0] }, { "version", "1.0.0" }, { "author", Environment.UserName } });
-            RunAgent(dir, asked[1] + "\n\n" + Guide);
+            RunAgent(dir, asked[1] + "\n\n" + Guide, true);
         }
 
         void Change() {
@@ -297,7 +300,7 @@ namespace FreeDesktop {
             if (Directory.Exists(backup)) Directory.Delete(backup, true);
             Directory.CreateDirectory(backup);
             foreach (string f in Directory.GetFiles(e.Dir)) File.Copy(f, Path.Combine(backup, Path.GetFileName(f)));
-            RunAgent(e.Dir, asked[1] + "\n\n" + Guide);
+            RunAgent(e.Dir, asked[1] + "\n\n" + Guide, false);
         }
 
         void Undo() {
@@ -312,7 +315,8 @@ namespace FreeDesktop {
             Say("The change to " + e.Name + " is undone.");
         }
 
-        void RunAgent(string dir, string prompt) {
+        // A new extension (fresh) that the agent does not finish goes again; a changed one keeps its files.
+        void RunAgent(string dir, string prompt, bool fresh) {
             Agent a = agents.SelectedItem as Agent;
             if (a == null) return;
             output.Clear();
@@ -320,17 +324,19 @@ namespace FreeDesktop {
             Say(a.Title + " is at work in " + dir + "...");
             try {
                 // Lines and the end come on other threads.
-                agent = Agents.Run(a, dir, prompt, line => Later(() => Say(line)), code => Later(() => Finished(dir, code)));
+                agent = Agents.Run(a, dir, prompt, line => Later(() => Say(line)), code => Later(() => Finished(dir, code, fresh)));
             } catch (Exception ex) {
                 Say("Could not start " + a.Title + ": " + ex.Message);
+                if (fresh) Directory.Delete(dir, true);
             }
             ShowDetails();
         }
 
-        void Finished(string dir, int code) {
+        void Finished(string dir, int code, bool fresh) {
             agent = null;
             Say(code == 0 ? "Done. The extension is loaded again." : "The agent ended with exit code " + code + "; nothing was loaded.");
             if (code == 0) Reload(dir);
+            else if (fresh && Directory.Exists(dir)) Directory.Delete(dir, true);
             ShowDetails();
         }
 
