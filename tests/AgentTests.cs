@@ -87,7 +87,7 @@ namespace FreeDesktop.Tests {
                 Press(page, "New extension...");
                 Press(page, "Cancel");
                 Here.Until(() => Output(page).Contains("nothing was loaded"));
-                Assert.False(File.Exists(Path.Combine(Extensions.Dir, "slow", "Main.cs")));
+                Assert.False(Directory.Exists(Path.Combine(Extensions.Dir, "slow")));
                 Assert.DoesNotContain(Here.Ui(() => w.Bar.Items.ToList()), t => t.Text == "Slow");
             }
         }

@@ -25,7 +25,8 @@ namespace FreeDesktop.Tests {
         [Fact]
         public void A_started_profile_shows_running_with_its_memory_tells_extensions_and_closes_with_its_tree() {
             Profile work = Add(Apps.ChatGpt, "Work");
-            Here.Extension("watcher", "public class Watcher { public void Start(Api api) { api.ProfileStarted += p => api.Set(\"started\", p.Name); } }");
+            Here.Extension("watcher", "public class Watcher { public void Start(Api api) {" +
+                " api.ProfileStarted += p => api.Set(\"started\", p.Name); api.ProfileStopped += p => api.Set(\"stopped\", p.Name); } }");
             using (var w = new Window()) {
                 Here.Until(() => Extensions.All.Any(e => e.Running));
                 w.Click("Work", "Start");
@@ -41,6 +42,7 @@ namespace FreeDesktop.Tests {
                 w.Click("Work", "Close");
                 Here.Until(() => w.Cell("Work", 2) == "-" && w.Notice == "ChatGPT · Work is closed.", 60);
                 Assert.False(Alive(pid));
+                Assert.Equal("Work", Settings.Get("ext.watcher.stopped", null));
             }
         }
 
@@ -62,6 +64,9 @@ namespace FreeDesktop.Tests {
         [Fact]
         public void Export_zips_numbered_folders_counting_unreadable_files_and_clear_and_remove_delete_the_folders() {
             Profile keep = Add(Apps.Antigravity, "Keep"), gone = Add(Apps.Antigravity, "Gone");
+            // A Claude profile whose folder name would be Gone's gets a folder of its own.
+            Profile twin = Add(Apps.Claude, "Antigravity-Gone");
+            Assert.NotEqual(gone.Dir, twin.Dir);
             var installs = Launcher.FindAll();
             Install c = installs.Single(i => i.App == Apps.Antigravity);
             foreach (Profile p in new[] { keep, gone }) {
@@ -87,7 +92,7 @@ namespace FreeDesktop.Tests {
                 Here.Until(() => w.Notice == "Antigravity · Gone is removed.", 60);
                 Assert.False(Directory.Exists(gone.Dir));
                 Assert.False(Launcher.Running(installs).ContainsKey(gone.Key));
-                Assert.Equal(new[] { "antigravity\tKeep\t" + keep.Dir }, File.ReadAllLines(Paths.ConfigFile));
+                Assert.Equal(new[] { "antigravity\tKeep\t" + keep.Dir, "claude\tAntigravity-Gone\t" + twin.Dir }, File.ReadAllLines(Paths.ConfigFile));
             }
         }
 

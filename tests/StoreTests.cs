@@ -134,9 +134,9 @@ namespace FreeDesktop.Tests {
             Directory.Delete(Extensions.Dir, true);
         }
 
-        // In the Store dialog: the Here column of the row, after pressing the button on it.
-        static string InStore(Window w, string name, string button) {
-            string here = null;
+        // In the Store dialog: the Here column of the row, after pressing the button on it, and what the dialog said.
+        static string InStore(Window w, string name, string button, out string said) {
+            string here = null, result = null;
             ThreadPool.QueueUserWorkItem(delegate {
                 for (int i = 0; i < 600 && here == null; i++, Thread.Sleep(50)) Here.Ui(() => {
                     Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Store" && f.Visible);
@@ -145,6 +145,7 @@ namespace FreeDesktop.Tests {
                     row.Selected = true;
                     string before = row.SubItems[3].Text;
                     Here.Find<Button>(dialog, b => b.Text == button).PerformClick();
+                    result = Here.Find<Label>(dialog, l => true).Text;
                     here = before;
                     dialog.Close();
                 });
@@ -152,6 +153,7 @@ namespace FreeDesktop.Tests {
             Here.Ui(() => {
                 Here.Find<Button>(w.ShowExtensions(), b => b.Text == "Store...").PerformClick();
             });
+            said = result;
             return here;
         }
 
@@ -159,7 +161,9 @@ namespace FreeDesktop.Tests {
         public void Install_from_the_store_fetches_the_files_and_starts_it() {
             store.Offer("hello", "Hello", "1.0.0", "store-owner", Code.Replace("{0}", "Hello page"));
             using (var w = new Window()) {
-                Assert.Equal("", InStore(w, "Hello", "Install"));
+                string said;
+                Assert.Equal("", InStore(w, "Hello", "Install", out said));
+                Assert.Equal("Hello 1.0.0 is installed and running.", said);
                 var entry = Extensions.All.Single();
                 Assert.True(entry.Running);
                 Assert.Equal("store", entry.Source);
@@ -174,7 +178,7 @@ namespace FreeDesktop.Tests {
             Here.Extension("greet", Code.Replace("{0}", "Greet 1.0"), "{\"name\":\"Greet\",\"version\":\"1.0.0\",\"source\":\"store\"}");
             using (var w = new Window()) {
                 Here.Until(() => w.Bar.Items.Any(t => t.Text == "Greet 1.0"));
-                Assert.Equal("update to 1.1.0", InStore(w, "Greet", "Update"));
+                Assert.Equal("update to 1.1.0", InStore(w, "Greet", "Update", out _));
                 var entry = Extensions.All.Single();
                 Assert.Equal("1.1.0", entry.Version);
                 Assert.True(entry.Running);

@@ -61,13 +61,12 @@ namespace FreeDesktop.Tests {
         [Fact]
         public void Tabs_off_gives_the_windows_back_and_a_closed_window_or_profile_takes_its_tab_away() {
             var profiles = Profiles.Load(Launcher.FindAll());
-            Profiles.Add(profiles, Apps.Antigravity, "A");
             Profiles.Add(profiles, Apps.Claude, "B");
             using (var w = new Window()) {
-                w.Click("A", "Start");
+                w.Click("Main (normal ChatGPT)", "Start");
                 w.Click("B", "Start");
                 Here.Until(() => w.Bar.Items.Count(t => t.Window != null) == 2, 60);
-                IntPtr a = HandleOf(w, "Antigravity · A"), b = HandleOf(w, "Claude · B");
+                IntPtr a = HandleOf(w, "ChatGPT"), b = HandleOf(w, "Claude · B");
                 IntPtr panel = Here.Ui(() => Here.Find<HostPanel>(w.Form, p => true).Handle);
                 var combine = Here.Ui(() => Here.Find<CheckBox>(w.Form, c => c.Text == "Show open app windows as tabs in this window"));
                 Here.Ui(() => combine.Checked = false);

@@ -16,6 +16,12 @@ namespace FreeDesktop.Tests {
                 Assert.Equal(Apps.All.Select(a => "Main (normal " + a.Title + ")"), rows);
                 Assert.Equal(new[] { "Profiles", "Extensions" }, Here.Ui(() => w.Bar.Items.Select(t => t.Text).ToList()));
                 Assert.True(Here.Ui(() => w.Bar.Visible));
+                // Every button of the Profiles page can be scrolled to at the window's own size.
+                Here.Ui(() => {
+                    var update = Here.Find<Button>(w.Form, b => b.Text == "Update apps");
+                    ((ScrollableControl)update.Parent).ScrollControlIntoView(update);
+                    Assert.True(update.Parent.ClientRectangle.Contains(update.Bounds));
+                });
             }
         }
 
