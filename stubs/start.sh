@@ -22,4 +22,6 @@ server=$!
 trap 'kill $server 2> /dev/null' EXIT
 
 export MONO_IOMAP=all PATH="$data/FreeDesktop stand-ins/bin:$PATH"
-if [ -n "$DISPLAY" ]; then mono "$out/FreeDesktop.exe" "$@"; else xvfb-run -a mono "$out/FreeDesktop.exe" "$@"; fi
+# Xvfb ends with its command, so it waits there for a window that --start opened to close too.
+if [ -n "$DISPLAY" ]; then mono "$out/FreeDesktop.exe" "$@"
+else xvfb-run -a bash -c 'mono "$@"; while pgrep -f "^[^ ]*mono[^ ]* $1" > /dev/null; do sleep 1; done' - "$out/FreeDesktop.exe" "$@"; fi
