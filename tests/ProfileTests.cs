@@ -100,6 +100,7 @@ namespace FreeDesktop.Tests {
         public void Open_data_folder_and_update_apps_by_the_button_and_the_daily_timer_use_the_windows_tools() {
             Profile p = Add(Apps.Claude, "Folder");
             string bin = Path.Combine(Here.Root, "data", "FreeDesktop stand-ins");
+            File.Delete(Path.Combine(bin, "explorer.log"));
             using (var w = new Window()) {
                 w.Click("Folder", "Open data folder");
                 Here.Until(() => File.Exists(Path.Combine(bin, "explorer.log")));
