@@ -84,22 +84,22 @@ static int is_app(int pid) {
 /* The window of an app stand-in process, made when first seen. */
 static Window *track(int pid) {
     unsigned long long start = started(pid);
-    Window *free = NULL;
+    Window *slot = NULL;
     for (int i = 0; i < 512; i++) {
         Window *w = &windows[i];
-        if (w->pid == pid) { if (w->start == start) return w; free = w; break; }
-        if (!free && (!w->pid || started(w->pid) != w->start)) free = w;
+        if (w->pid == pid) { if (w->start == start) return w; slot = w; break; }
+        if (!slot && (!w->pid || started(w->pid) != w->start)) slot = w;
     }
-    if (!free || !start) return NULL;
-    memset(free, 0, sizeof *free);
-    free->pid = pid;
-    free->start = start;
-    free->style = WS_OVERLAPPEDWINDOW | WS_VISIBLE;
-    free->exstyle = WS_EX_APPWINDOW;
-    free->parent = DESKTOP;
+    if (!slot || !start) return NULL;
+    memset(slot, 0, sizeof *slot);
+    slot->pid = pid;
+    slot->start = start;
+    slot->style = WS_OVERLAPPEDWINDOW | WS_VISIBLE;
+    slot->exstyle = WS_EX_APPWINDOW;
+    slot->parent = DESKTOP;
     int shift = 40 * (made++ % 8);
-    free->rect = (RECT){ 60 + shift, 40 + shift, 1060 + shift, 740 + shift };
-    return free;
+    slot->rect = (RECT){ 60 + shift, 40 + shift, 1060 + shift, 740 + shift };
+    return slot;
 }
 
 /* The open window behind a handle, or NULL. */
