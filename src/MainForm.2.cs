@@ -895,10 +895,11 @@ namespace FreeDesktop {
       List<string> failed = new List<string>();
       // The job asks Launcher.Running again and closes the profile before DeleteData. With no
       // install there is nothing to close or delete.
+      bool closed = false;
       Background("Removing " + p.Display + "...", delegate {
         if (c != null) {
           int mainId;
-          if (Launcher.Running(new List<Install> { c }).TryGetValue(p.Key, out mainId)) Launcher.Close(mainId, p.Dir);
+          if (Launcher.Running(new List<Install> { c }).TryGetValue(p.Key, out mainId)) { Launcher.Close(mainId, p.Dir); closed = true; }
           failed = Launcher.DeleteData(c, p);
         }
       }, delegate(Exception e) {
@@ -906,8 +907,9 @@ namespace FreeDesktop {
         try { Shortcuts.Delete(p); } catch (Exception) { }
         profiles.Remove(p);
         Profiles.Save(profiles);
-        // Taken out of running at once, so the rebuilt list does not wait for the next poll.
-        running.Remove(p.Key);
+        // Taken out of running at once, so the rebuilt list does not wait for the next poll;
+        // extensions hear of a profile that this ended here, since that poll then sees no change.
+        if (running.Remove(p.Key) && closed) Extensions.ProfileChanged(InfoOf(p), false);
         Fill();
         if (e != null) Program.Error("The profile is removed, but its data could not be deleted: " + e.Message);
         else if (failed.Count > 0) Program.Error("The profile is removed, but these could not be deleted:\n" + string.Join("\n", failed));

@@ -43,6 +43,15 @@ namespace FreeDesktop.Tests {
                 Here.Until(() => w.Cell("Work", 2) == "-" && w.Notice == "ChatGPT · Work is closed.", 60);
                 Assert.False(Alive(pid));
                 Assert.Equal("Work", Settings.Get("ext.watcher.stopped", null));
+
+                // Remove ends a running profile and tells extensions so too.
+                Settings.Set("ext.watcher.stopped", "");
+                w.Click("Work", "Start");
+                Here.Until(() => w.Cell("Work", 2) == "Running", 60);
+                Here.Answer("Yes");
+                w.Click("Work", "Remove...");
+                Here.Until(() => w.Notice == "ChatGPT · Work is removed.", 60);
+                Assert.Equal("Work", Settings.Get("ext.watcher.stopped", null));
             }
         }
 
