@@ -1057,6 +1057,7 @@ namespace FreeDesktop {
       TabItem t = x.Tab;
       x.Tab = null;            // so the tab going does not take the window with it
       tabs.Remove(t);
+      Relayout();              // the grid and its frame close up at once
     }
 
     /// <summary>

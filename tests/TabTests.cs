@@ -29,7 +29,8 @@ namespace FreeDesktop.Tests {
                 Here.Until(() => w.Bar.Items.Any(t => t.Text == "Claude · Two" && t.Window != null), 60);
                 Assert.Equal(new[] { "Profiles", "Extensions", "Claude", "Claude · Two" }, Here.Ui(() => w.Bar.Items.Select(t => t.Text).ToList()));
                 IntPtr main = HandleOf(w, "Claude"), two = HandleOf(w, "Claude · Two");
-                IntPtr panel = Here.Ui(() => Here.Find<HostPanel>(w.Form, p => true).Handle);
+                HostPanel host = Here.Ui(() => Here.Find<HostPanel>(w.Form, p => true));
+                IntPtr panel = Here.Ui(() => host.Handle);
                 Assert.Equal(panel, Native.ParentOf(two));
                 Assert.Equal(Native.WS_CHILD, Native.GetLong(two, Native.GWL_STYLE) & (Native.WS_CHILD | Native.WS_CAPTION));
                 Assert.Equal("Claude;Claude · Two;", Settings.Get("ext.tabs.opened", null));
@@ -44,17 +45,19 @@ namespace FreeDesktop.Tests {
                 Assert.Equal(left.Top, right.Top);
                 Assert.Equal(left.Right + Ui.S(8), right.Left);
 
-                // The extension's menu item selects the other tab; "Open as separate window" gives it back.
+                // The extension's menu item selects the other tab; "Open as separate window" gives the
+                // unselected one back, and the frame follows the selected window into the whole panel.
                 w.Raise("MenuRequested", Here.Ui(() => w.Bar.Items.Single(t => t.Text == "Claude · Two")), Point.Empty);
                 Here.Menu("First");
                 Assert.Equal("Claude", Settings.Get("ext.tabs.selected", null));
-                w.Raise("MenuRequested", Here.Ui(() => w.Bar.Selected), Point.Empty);
+                w.Raise("MenuRequested", Here.Ui(() => w.Bar.Items.Single(t => t.Text == "Claude · Two")), Point.Empty);
                 Here.Menu("Open as separate window");
-                Assert.NotEqual(panel, Native.ParentOf(main));
-                Assert.Equal(Native.WS_CAPTION, Native.GetLong(main, Native.GWL_STYLE) & (Native.WS_CHILD | Native.WS_CAPTION));
-                Assert.True(Native.IsWindowVisible(main));
+                Assert.NotEqual(panel, Native.ParentOf(two));
+                Assert.Equal(Native.WS_CAPTION, Native.GetLong(two, Native.GWL_STYLE) & (Native.WS_CHILD | Native.WS_CAPTION));
+                Assert.True(Native.IsWindowVisible(two));
+                Assert.Equal(Here.Ui(() => host.ClientRectangle), Here.Ui(() => host.Frame));
                 Thread.Sleep(1500);
-                Assert.Equal(new[] { "Profiles", "Extensions", "Claude · Two" }, Here.Ui(() => w.Bar.Items.Select(t => t.Text).ToList()));
+                Assert.Equal(new[] { "Profiles", "Extensions", "Claude" }, Here.Ui(() => w.Bar.Items.Select(t => t.Text).ToList()));
             }
         }
 
