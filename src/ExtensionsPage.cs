@@ -60,9 +60,11 @@ namespace FreeDesktop {
             list.SelectedIndexChanged += delegate { ShowDetails(); };
 
             var buttons = new FlowLayoutPanel {
-                FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right, AutoSize = true,
+                FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right,
                 Padding = Ui.P(8, 0, 0, 0), WrapContents = false, AutoScroll = true
             };
+            // Keeps room for its vertical bar, so the buttons stay whole and no horizontal bar shows.
+            buttons.Layout += delegate { buttons.Width = buttons.PreferredSize.Width + SystemInformation.VerticalScrollBarWidth; };
             toggle = Command("Turn off", Toggle);
             make = Command("New extension...", MakeNew);
             change = Command("Change...", Change);
