@@ -59,12 +59,7 @@ namespace FreeDesktop {
             list.Columns.Add("State", Ui.S(260));
             list.SelectedIndexChanged += delegate { ShowDetails(); };
 
-            var buttons = new FlowLayoutPanel {
-                FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right,
-                Padding = Ui.P(8, 0, 0, 0), WrapContents = false, AutoScroll = true
-            };
-            // Keeps room for its vertical bar, so the buttons stay whole and no horizontal bar shows.
-            buttons.Layout += delegate { buttons.Width = buttons.PreferredSize.Width + SystemInformation.VerticalScrollBarWidth; };
+            var buttons = Ui.ButtonColumn();
             toggle = Command("Turn off", Toggle);
             make = Command("New extension...", MakeNew);
             change = Command("Change...", Change);

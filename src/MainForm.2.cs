@@ -200,12 +200,7 @@ namespace FreeDesktop {
       list.SelectedIndexChanged += delegate { UpdateButtons(); };
       list.DoubleClick += delegate { StartSelected(); };
 
-      var buttons = new FlowLayoutPanel {
-        FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right,
-        Padding = Ui.P(8, 0, 0, 0), WrapContents = false, AutoScroll = true
-      };
-      // Keeps room for its vertical bar, so the buttons stay whole and no horizontal bar shows.
-      buttons.Layout += delegate { buttons.Width = buttons.PreferredSize.Width + SystemInformation.VerticalScrollBarWidth; };
+      var buttons = Ui.ButtonColumn();
       Button add = MakeButton("New profile...", delegate { AddProfile(); });
       start = MakeButton("Start", delegate { StartSelected(); });
       shortcut = MakeButton("Create shortcut", delegate { CreateShortcut(); });

@@ -39,6 +39,20 @@ namespace FreeDesktop
         public static Size S(int w, int h) { return new Size(S(w), S(h)); }
         public static Padding P(int all) { return new Padding(S(all)); }
         public static Padding P(int l, int t, int r, int b) { return new Padding(S(l), S(t), S(r), S(b)); }
+
+        /// <summary>
+        /// The button column at the right of a page. It scrolls when the page is short, and keeps
+        /// room for its vertical bar, so the buttons stay whole and no horizontal bar shows.
+        /// </summary>
+        public static FlowLayoutPanel ButtonColumn()
+        {
+            var column = new FlowLayoutPanel {
+                FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right,
+                Padding = P(8, 0, 0, 0), WrapContents = false, AutoScroll = true
+            };
+            column.Layout += delegate { column.Width = column.PreferredSize.Width + SystemInformation.VerticalScrollBarWidth; };
+            return column;
+        }
     }
 
     // New profile: name plus which app runs in it.
