@@ -110,8 +110,9 @@ namespace FreeDesktop {
                 si.FileName = Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe";
                 // With /s the interpreter removes only the outermost pair of quotes, so the quoted
                 // executable path and quoted prompt survive: cmd /d /s /c ""C:\x\codex.cmd" exec
-                // ... "prompt"".
-                si.Arguments = "/d /s /c \"\"" + a.Exe + "\" " + args + "\"";
+                // ... "prompt"". The interpreter ends the command at a line break, so the prompt's
+                // lines are joined by spaces.
+                si.Arguments = "/d /s /c \"\"" + a.Exe + "\" " + Regex.Replace(args, "[\r\n]+", " ") + "\"";
             } else { si.FileName = a.Exe; si.Arguments = args; }
             si.WorkingDirectory = dir; si.UseShellExecute = false; si.CreateNoWindow = true;
             si.RedirectStandardOutput = si.RedirectStandardError = si.RedirectStandardInput = true;

@@ -80,7 +80,7 @@ namespace FreeDesktop {
                 }
             } catch (WebException e) {
                 var res = e.Response as HttpWebResponse;
-                if (res != null && missingIsNull && res.StatusCode == HttpStatusCode.NotFound) return null;
+                if (res != null && missingIsNull && res.StatusCode == HttpStatusCode.NotFound) { res.Close(); return null; }
                 string msg = e.Message;
                 if (res != null) try { using (var r = new StreamReader(res.GetResponseStream(), Encoding.UTF8)) {
                         var m = Json().DeserializeObject(r.ReadToEnd()) as Dictionary<string, object>;
