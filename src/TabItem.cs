@@ -1,5 +1,5 @@
 /*
- * Plain data holders for the main window: one page of the tab strip and one bottom-bar button,
+ * Plain data holders for the main window: one page of the tab strip and one button of the tab bar,
  * filled in and read elsewhere.
  */
 using System;
@@ -19,7 +19,7 @@ namespace FreeDesktop
         public bool Waiting;
     }
 
-    // One button of the bottom bar.
+    // One button of the tab bar.
     internal sealed class BarButton
     {
         public string Text;
