@@ -183,17 +183,17 @@ namespace FreeDesktop {
                     return err ? "Error: " + msg["result"] : null;  // success repeats the summary already said
                 }
                 if (type != "assistant" || !msg.ContainsKey("message")) return null;
-                var content = (msg["message"] as Dictionary<string, object>);
-                var parts = content != null && content.ContainsKey("content") ? content["content"] as object[] : null;
+                var message = msg["message"] as Dictionary<string, object>;
+                var parts = message != null && message.ContainsKey("content") ? message["content"] as object[] : null;
                 if (parts == null) return null;
                 var lines = new List<string>();
                 foreach (var part in parts) {
                     var o = part as Dictionary<string, object>; if (o == null) continue;
-                    var kind2 = o.ContainsKey("type") ? o["type"] as string : null;
+                    var blockType = o.ContainsKey("type") ? o["type"] as string : null;
                     // Text blocks of one assistant message are gathered together with its tool
                     // calls and joined into a single multi-line string.
-                    if (kind2 == "text") lines.Add(((string)o["text"]).Trim());
-                    else if (kind2 == "tool_use") {
+                    if (blockType == "text") lines.Add(((string)o["text"]).Trim());
+                    else if (blockType == "tool_use") {
                         var input = o.ContainsKey("input") ? o["input"] as Dictionary<string, object> : null;
                         var what = input == null ? "" :
                             input.ContainsKey("file_path") ? System.IO.Path.GetFileName(input["file_path"].ToString()) :

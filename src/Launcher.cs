@@ -151,10 +151,10 @@ namespace FreeDesktop {
                 psi.EnvironmentVariables["CODEX_HOME"] = home;
             }
             if (c.App.OwnXdgHome && !p.IsMain) {
-                foreach (string var in new[] { "DATA", "CONFIG", "STATE", "CACHE" }) {
-                    string dir = Path.Combine(p.Dir, var.ToLowerInvariant());
+                foreach (string kind in new[] { "DATA", "CONFIG", "STATE", "CACHE" }) {
+                    string dir = Path.Combine(p.Dir, kind.ToLowerInvariant());
                     Directory.CreateDirectory(dir);
-                    psi.EnvironmentVariables["XDG_" + var + "_HOME"] = dir;
+                    psi.EnvironmentVariables["XDG_" + kind + "_HOME"] = dir;
                 }
             }
         }

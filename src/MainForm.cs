@@ -452,8 +452,8 @@ namespace FreeDesktop {
       remove.Enabled = selected != null && !selected.IsMain && idle;
 
       // With nothing selected, the hint comes from the first install's app.
-      AppDef claude = (selected != null ? selected.App : installs[0].App);
-      hint.Text = claude.SignIn;
+      AppDef app = selected != null ? selected.App : installs[0].App;
+      hint.Text = app.SignIn;
     }
 
     // ------------------------------------------------------- what's running

@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace FreeDesktop
 {
-    // Profiles live in per-user-files.txt, one shared file for every app, one line per profile:
+    // Profiles live in profiles.txt, one shared file for every app, one line per profile:
     //   app id <TAB> profile name <TAB> private directory
     // The “Main” profiles are never written here.
     internal static class Profiles

@@ -68,12 +68,12 @@ namespace FreeDesktop {
                             + " profile and open \"" + p.Display + "\"?",
                             "FreeDesktop", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                         if (answer != DialogResult.Yes) return false;
-                        // Each key is "<data folder>|<args>".
+                        // Each key is "<app id>|<data folder>".
                         foreach (var kv in others) {
-                            // A key "folder|--x" gives args "--x"; a key ending in '|' gives empty
-                            // args, which are passed as null.
-                            string args = kv.Key.Substring(kv.Key.IndexOf('|') + 1);
-                            Launcher.Close(kv.Value, args.Length > 0 ? args : null);
+                            // A key "opencode|C:\p\x" gives the folder "C:\p\x"; a key ending in
+                            // '|' gives an empty folder, which is passed as null.
+                            string dir = kv.Key.Substring(kv.Key.IndexOf('|') + 1);
+                            Launcher.Close(kv.Value, dir.Length > 0 ? dir : null);
                         }
                     }
                 }

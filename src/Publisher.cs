@@ -258,16 +258,16 @@ namespace FreeDesktop {
         static void Put(string token, string repo, string branch, string path, byte[] content, string message) {
             // Each changed file becomes its own commit; a file whose stored bytes are identical is
             // skipped.
-            var ex = Call(token, "GET", "repos/" + repo + "/contents/" + path + "?ref=" + branch, null, true);
-            if (ex != null && Str(ex, "content") != null) {
-                var same = Convert.FromBase64String(Str(ex, "content").Replace("\n", ""));
-                if (same.SequenceEqual(content)) return;   // nothing to send
+            var stored = Call(token, "GET", "repos/" + repo + "/contents/" + path + "?ref=" + branch, null, true);
+            if (stored != null && Str(stored, "content") != null) {
+                var storedBytes = Convert.FromBase64String(Str(stored, "content").Replace("\n", ""));
+                if (storedBytes.SequenceEqual(content)) return;   // nothing to send
             }
             var body = new Dictionary<string, object> { { "message", message },
                 { "content", Convert.ToBase64String(content) }, { "branch", branch } };
             // Replacing a file that already exists requires its current blob sha; a new file is
             // sent without one.
-            if (ex != null) body["sha"] = Str(ex, "sha");
+            if (stored != null) body["sha"] = Str(stored, "sha");
             Call(token, "PUT", "repos/" + repo + "/contents/" + path, body, false);
         }
 

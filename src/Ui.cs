@@ -15,14 +15,14 @@ namespace FreeDesktop
     // 96 DPI equivalents, scaled to whatever DPI the session is running at.
     internal static class Ui
     {
-        private static readonly float K = ReadScale();
+        private static readonly float Scale = ReadScale();
 
         private static float ReadScale()
         {
             try
             {
-                // A zero window handle gives the screen; at 144 DPI K is 1.5. On any failure K is
-                // 1, which means no scaling.
+                // A zero window handle gives the screen; at 144 DPI Scale is 1.5. On any failure
+                // Scale is 1, which means no scaling.
                 using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
                     return g.DpiX / 96f;
             }
@@ -33,9 +33,9 @@ namespace FreeDesktop
         }
 
         /// <summary>
-        /// At K 1.5, S(12) is 18 and S(5) rounds 7.5 to 8.
+        /// At Scale 1.5, S(12) is 18 and S(5) rounds 7.5 to 8.
         /// </summary>
-        public static int S(int v) { return (int)Math.Round(v * K); }
+        public static int S(int v) { return (int)Math.Round(v * Scale); }
         public static Size S(int w, int h) { return new Size(S(w), S(h)); }
         public static Padding P(int all) { return new Padding(S(all)); }
         public static Padding P(int l, int t, int r, int b) { return new Padding(S(l), S(t), S(r), S(b)); }
