@@ -969,7 +969,7 @@ namespace FreeDesktop {
     void Adopt(IntPtr h, Profile p, bool bringToFront) {
       // Done before Bounds is read below, so the saved bounds are the normal size, not the
       // minimised or maximised one.
-      if (Native.IsIconic(h) || Native.IsZoomed(h)) Native.ShowWindow(h, 9);   // restored to its own size
+      if (Native.IsIconic(h) || Native.IsZoomed(h)) Native.ShowWindow(h, SW_RESTORE);   // restored to its own size
       // The original style and extended style are kept in Hosted, so Release can put them back.
       Hosted x = new Hosted {
         Hwnd = h, Profile = p, Bounds = Native.Bounds(h),
@@ -1507,8 +1507,7 @@ namespace FreeDesktop {
       if (items.Count > 0) menu.Items.Add(new ToolStripSeparator());
       foreach (var item in items) {
         // Each extension item is handed a fresh TabInfo of this window when clicked.
-        var click = item.Value;
-        menu.Items.Add(item.Key, null, delegate { click(InfoOf(x)); });
+        menu.Items.Add(item.Key, null, delegate { item.Value(InfoOf(x)); });
       }
       menuOpen = true;
       menu.Closed += delegate { menuOpen = false; BeginInvoke((MethodInvoker)menu.Dispose); };
@@ -1758,11 +1757,10 @@ namespace FreeDesktop {
       } finally {
         // The old content is put back 800 ms later by a one-shot timer that disposes itself,
         // giving the target time to read the pasted text.
-        IDataObject keep = before;
         Timer later = new Timer { Interval = 800 };
         later.Tick += delegate {
           later.Dispose();
-          try { if (keep != null) Clipboard.SetDataObject(keep, true); } catch (Exception) { }
+          try { if (before != null) Clipboard.SetDataObject(before, true); } catch (Exception) { }
         };
         later.Start();
       }

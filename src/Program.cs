@@ -134,7 +134,7 @@ namespace FreeDesktop {
                 string wanted = args[args.Length - 1];
                 // Matches by reference, so the install must hold the very AppDef instance that
                 // Apps returned.
-                Install c = app == null ? null : installs.FirstOrDefault(i => (object)i.App == (object)app);
+                Install c = app == null ? null : installs.FirstOrDefault(i => i.App == app);
                 if (c == null) {
                     Error((app == null ? args[1] : app.Title) + " is not installed.");
                     return 1;
@@ -143,7 +143,7 @@ namespace FreeDesktop {
                 // First throws if the app has no main profile; for other names Profiles.Find's
                 // null is reported below.
                 Profile p = wanted == "Main"
-                    ? profiles.First(x => x.IsMain && (object)x.App == (object)app)
+                    ? profiles.First(x => x.IsMain && x.App == app)
                     : Profiles.Find(profiles, app, wanted);
                 if (p == null) {
                     Error("There is no " + app.Title + " profile \"" + wanted + "\". Open FreeDesktop to create it.");
