@@ -38,12 +38,12 @@ namespace FreeDesktop {
             var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             // These two folders are appended after the PATH entries, so a copy found on the PATH
             // takes precedence.
-            dirs.Add(System.IO.Path.Combine(home, @".local\bin"));
-            dirs.Add(System.IO.Path.Combine(Paths.AppData, @"npm"));
+            dirs.Add(Path.Combine(home, @".local\bin"));
+            dirs.Add(Path.Combine(Paths.AppData, @"npm"));
             foreach (var d in dirs) foreach (var n in names) {
                 // PATH entries may be wrapped in quotes; an entry with illegal path characters
                 // makes Combine throw, and that entry is simply skipped.
-                try { var p = System.IO.Path.Combine(d.Trim().Trim('"'), n); if (System.IO.File.Exists(p)) return p; }
+                try { var p = Path.Combine(d.Trim().Trim('"'), n); if (File.Exists(p)) return p; }
                 catch (Exception) { }
             }
             return null;
@@ -62,9 +62,9 @@ namespace FreeDesktop {
                 // Only two apps map to a kind; every other install is ignored.
                 var kind = inst.App == Apps.ChatGpt ? "codex" : inst.App == Apps.OpenCode ? "opencode" : null;
                 if (kind == null) continue;
-                var exe = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(inst.Exe), "resources",
+                var exe = Path.Combine(Path.GetDirectoryName(inst.Exe), "resources",
                     kind == "codex" ? "codex.exe" : "opencode-cli.exe");
-                if (!System.IO.File.Exists(exe)) continue;
+                if (!File.Exists(exe)) continue;
                 var name = kind == "codex" ? "Codex" : "OpenCode";
                 // The main profile comes first, so one install with profiles main and "work" gives
                 // titles such as "Codex · <app title> (main)" and then "Codex · <app title> ·
@@ -103,7 +103,7 @@ namespace FreeDesktop {
                 args = "run --standalone --auto " + Quote(prompt);
 
             var si = new ProcessStartInfo();
-            var ext = System.IO.Path.GetExtension(a.Exe).ToLowerInvariant();
+            var ext = Path.GetExtension(a.Exe).ToLowerInvariant();
             // A .cmd or .bat shim cannot be started directly with UseShellExecute off, so it runs
             // through the command interpreter.
             if (ext == ".cmd" || ext == ".bat") {
@@ -196,7 +196,7 @@ namespace FreeDesktop {
                     else if (blockType == "tool_use") {
                         var input = o.ContainsKey("input") ? o["input"] as Dictionary<string, object> : null;
                         var what = input == null ? "" :
-                            input.ContainsKey("file_path") ? System.IO.Path.GetFileName(input["file_path"].ToString()) :
+                            input.ContainsKey("file_path") ? Path.GetFileName(input["file_path"].ToString()) :
                             input.ContainsKey("pattern") ? input["pattern"].ToString() : "";
                         var name = (string)o["name"];
                         name = name == "Read" ? "Reading" : name == "Write" ? "Writing" :

@@ -196,7 +196,7 @@ namespace FreeDesktop
         [DllImport("user32.dll", EntryPoint = "GetWindow")] static extern IntPtr GetWindow(IntPtr hwnd, uint cmd);
         [DllImport("user32.dll", EntryPoint = "GetAncestor")] static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);
         [DllImport("user32.dll", EntryPoint = "SetParent", SetLastError = true)] public static extern IntPtr SetParent(IntPtr child, IntPtr parent);
-        [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr hwnd, System.Text.StringBuilder name, int max);
+        [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr hwnd, StringBuilder name, int max);
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")] public static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
         [DllImport("user32.dll", EntryPoint = "SetWindowPos")] public static extern bool SetWindowPos(IntPtr hwnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
         [DllImport("user32.dll", EntryPoint = "ShowWindow")] public static extern bool ShowWindow(IntPtr hwnd, int cmd);
@@ -256,7 +256,7 @@ namespace FreeDesktop
                 // the Graphics. A 15 by 15 grid at the inner sixteenths skips the edges: for an
                 // 800 pixel wide window x runs 50, 100 up to 750. Each colour keeps the top four
                 // bits per channel, so (200, 100, 50) becomes 0xC63 and near shades fall together.
-                var colours = new System.Collections.Generic.HashSet<int>();
+                var colours = new HashSet<int>();
                 for (int x = 1; x < 16; x++)
                     for (int y = 1; y < 16; y++)
                     {
@@ -365,7 +365,7 @@ namespace FreeDesktop
         /// </summary>
         public static string ClassName(IntPtr hwnd)
         {
-            var sb = new System.Text.StringBuilder(256);
+            var sb = new StringBuilder(256);
             GetClassName(hwnd, sb, sb.Capacity);
             return sb.ToString();
         }

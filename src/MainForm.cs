@@ -1739,7 +1739,7 @@ namespace FreeDesktop {
       if (Native.GetForegroundWindow() != Handle) return false;
       // Focus goes to the window, and 120 ms later the foreground is checked again.
       Native.SetFocus(t.Window.Hwnd);
-      System.Threading.Thread.Sleep(120);
+      Thread.Sleep(120);
       if (Native.GetForegroundWindow() != Handle) return false;
       // The clipboard is put back afterwards.
       IDataObject before = null;
@@ -1751,9 +1751,9 @@ namespace FreeDesktop {
         if (Native.GetForegroundWindow() != Handle) return false;
         SendKeys.SendWait("^v");
         // Gives the paste time to arrive before Enter.
-        System.Threading.Thread.Sleep(150);
+        Thread.Sleep(150);
         if (enter && Native.GetForegroundWindow() == Handle) SendKeys.SendWait("{ENTER}");
-        System.Threading.Thread.Sleep(100);
+        Thread.Sleep(100);
       } finally {
         // The old content is put back 800 ms later by a one-shot timer that disposes itself,
         // giving the target time to read the pasted text.

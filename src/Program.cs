@@ -58,7 +58,7 @@ namespace FreeDesktop {
         public static bool StartProfile(Install c, Profile p, IWin32Window owner) {
             try {
                 if (c.App.OneAtATime) {
-                    var running = Launcher.Running(new System.Collections.Generic.List<Install> { c });
+                    var running = Launcher.Running(new List<Install> { c });
                     // Keys are compared ignoring case, and the entry whose key equals p.Key is
                     // left alone, so asking for an already open profile does not prompt.
                     var others = running.Where(kv => !string.Equals(kv.Key, p.Key, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -32,9 +32,9 @@ namespace FreeDesktop {
         static string Token() {
             // The PATH comes first; the default install folder under Program Files is the
             // fallback.
-            var gh = Agents.OnPath("gh.exe") ?? System.IO.Path.Combine(Environment.GetFolderPath(
+            var gh = Agents.OnPath("gh.exe") ?? Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.ProgramFiles), @"GitHub CLI\gh.exe");
-            if (!System.IO.File.Exists(gh))
+            if (!File.Exists(gh))
                 throw new InvalidOperationException("publishing needs the GitHub CLI. Install it (winget install GitHub.cli), " +
                     "sign in once with \"gh auth login\" and publish again.");
             var si = new System.Diagnostics.ProcessStartInfo(gh, "auth token") {

@@ -61,7 +61,7 @@ namespace FreeDesktop
         private readonly TextBox box = new TextBox();
         private readonly Label error = new Label();
         private readonly System.Collections.Generic.List<RadioButton> choices = new System.Collections.Generic.List<RadioButton>();
-        private readonly System.Func<AppDef, string, string> check;
+        private readonly Func<AppDef, string, string> check;
 
         public string Value { get { return box.Text.Trim(); } }
         /// <summary>
@@ -69,7 +69,7 @@ namespace FreeDesktop
         /// </summary>
         public AppDef App { get { return (AppDef)choices.First(r => r.Checked).Tag; } }
 
-        public NameDialog(System.Collections.Generic.IEnumerable<AppDef> apps, AppDef preselect, System.Func<AppDef, string, string> check)
+        public NameDialog(System.Collections.Generic.IEnumerable<AppDef> apps, AppDef preselect, Func<AppDef, string, string> check)
         {
             // Turned off so WinForms does not scale a second time on top of Ui.
             AutoScaleMode = AutoScaleMode.None;
