@@ -9,13 +9,8 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Drawing;
-using System.Threading;
-using System.CodeDom.Compiler;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace FreeDesktop {
     // FreeDesktop's part of the contract with an extension. Everything an

@@ -5,8 +5,6 @@
  */
 using System;
 using System.IO;
-using System.Linq;
-using System.Windows.Forms;
 
 namespace FreeDesktop {
     // -----------------------------------------------------------------

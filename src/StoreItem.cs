@@ -2,8 +2,6 @@
  * Describes one store listing: its identity, display text and the files it ships.
  */
 using System;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace FreeDesktop {
     sealed class StoreItem {

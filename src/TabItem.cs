@@ -4,7 +4,6 @@
  */
 using System;
 using System.Drawing;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace FreeDesktop

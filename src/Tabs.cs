@@ -3,8 +3,6 @@
  * assembly reaches the hosted window behind a tab.
  */
 using System;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace FreeDesktop {
     public sealed class ProfileInfo {
